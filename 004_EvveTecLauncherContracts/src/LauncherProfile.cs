@@ -1,0 +1,1 @@
+namespace EvveTec.Launcher.Contracts; public sealed record LauncherProfile(int SchemaVersion,string LauncherVersion,string UpdateManifestUrl,string NewsFeedUrl,string StatusUrl,string WebsiteUrl,string DiscordUrl,string TelegramUrl,string? ManifestPublicKeyPem=null,string IdentityApiUrl="https://identity.example/api/v1/launcher/");

@@ -1,0 +1,5 @@
+using System;
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace EvveTec.Launcher.Contracts; public sealed record UpdateManifest{[JsonPropertyName("schemaVersion")]public int SchemaVersion{get;init;}=2;[JsonIgnore]public long? ChannelPromotion{get;init;}[JsonPropertyName("releaseId")]public string ReleaseId{get;init;}="";[JsonPropertyName("channel")]public string Channel{get;init;}="stable";[JsonPropertyName("generatedAtUtc")]public string GeneratedAtUtc{get;init;}="";[JsonPropertyName("minimumLauncherVersion")]public string MinimumLauncherVersion{get;init;}="";[JsonPropertyName("game")]public GameSettings Game{get;init;}=new();[JsonPropertyName("voice")]public VoiceSettings Voice{get;init;}=new();[JsonPropertyName("fileCount")]public int FileCount{get;init;}[JsonPropertyName("totalBytes")]public long TotalBytes{get;init;}[JsonPropertyName("files")]public IReadOnlyList<ManifestFile> Files{get;init;}=Array.Empty<ManifestFile>();[JsonPropertyName("delete")]public IReadOnlyList<string> Delete{get;init;}=Array.Empty<string>();}
