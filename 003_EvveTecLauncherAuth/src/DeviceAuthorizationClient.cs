@@ -57,7 +57,7 @@ public sealed class DeviceAuthorizationClient
         {
             var tokens = await response.Content.ReadFromJsonAsync<LauncherTokenSet>(JsonOptions, token).ConfigureAwait(false)
                 ?? throw new InvalidDataException("Identity API returned an empty token response.");
-            return new DeviceTokenPollResult(DeviceAuthorizationState.Approved, tokens);
+            return new DeviceTokenPollResult(DeviceAuthorizationState.Approved, tokens, null, "");
         }
 
         var problem = await TryReadProblemAsync(response, token).ConfigureAwait(false);

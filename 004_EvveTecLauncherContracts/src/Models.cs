@@ -11,14 +11,21 @@ public enum LauncherStage
     Updating,
     Repairing,
     Launching,
-    Error
+    Error,
+    Idle,
+    LoadingManifest,
+    NeedsInstall,
+    Installing,
+    Downloading,
+    Completed,
+    Running
 }
 
 public enum DeviceAuthorizationState
 {
     Pending,
     SlowDown,
-    Authorized,
+    Approved,
     Denied,
     Expired,
     Failed

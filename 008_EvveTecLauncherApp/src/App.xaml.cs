@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace EvveTec.Launcher.App;
+
+public partial class App : Application
+{
+}

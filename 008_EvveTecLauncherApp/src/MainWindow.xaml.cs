@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace EvveTec.Launcher.App;
+
+public partial class MainWindow : Window
+{
+    public MainWindow() => InitializeComponent();
+}
