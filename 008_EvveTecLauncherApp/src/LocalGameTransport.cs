@@ -34,7 +34,7 @@ public sealed class LocalGameTransport : IAsyncDisposable
         // fixed host and port 443 is allowed, with no user info, query, fragment or path beyond
         // the root.
         bool labValid = loopbackLab && gateway.Host == "127.0.0.1" && gateway.Scheme == "ws";
-        bool prodValid = gateway.Scheme == "wss" && gateway.Host == "l2ai-game.example" && gateway.Port == 443;
+        bool prodValid = gateway.Scheme == "wss" && gateway.Host == "game-gateway.example" && gateway.Port == 443;
         if (!(labValid || prodValid) || gateway.UserInfo.Length != 0 || gateway.Query.Length != 0 || gateway.Fragment.Length != 0 || gateway.AbsolutePath != "/")
             throw new ArgumentException("Invalid gateway URL");
     }
