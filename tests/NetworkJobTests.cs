@@ -45,6 +45,25 @@ public class NetworkJobTests
     }
 
     [Fact]
+    public async Task DevicePollMapsTheServiceAnswers()
+    {
+        await using var host = await StubHost.StartAsync();
+        var client = new DeviceAuthorizationClient(host.Http, host.Profile.IdentityApiUrl);
+        var challenge = DeviceAuthorizationChallenge.Create();
+        var started = await client.StartAsync(challenge, "  ", "2.0.0");
+
+        var pending = await client.PollAsync(started.DeviceCode, challenge.CodeVerifier);
+        Assert.Equal((DeviceAuthorizationState.Pending, null), (pending.State, pending.Tokens));
+        await host.Http.GetStringAsync(started.VerificationUriComplete);
+        Assert.Equal(DeviceAuthorizationState.Denied, (await client.PollAsync(started.DeviceCode, "another verifier")).State);
+        Assert.Equal(DeviceAuthorizationState.Expired, (await client.PollAsync(started.DeviceCode, challenge.CodeVerifier)).State);
+
+        var unsigned = new LauncherIdentitySession(host.Http, host.Profile.IdentityApiUrl, "2.0.0", new MemoryCredentialStore());
+        Assert.Equal("Sign in to EvveTec first.", (await Assert.ThrowsAsync<InvalidOperationException>(() => unsigned.GetAccessTokenAsync())).Message);
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await Assert.ThrowsAsync<IdentityApiException>(() => client.RefreshAsync("unknown", challenge.DeviceId))).StatusCode);
+    }
+
+    [Fact]
     public async Task ManifestIsVerifiedThroughTheSignedChannel()
     {
         await using var host = await StubHost.StartAsync();
@@ -113,6 +132,16 @@ public class NetworkJobTests
         Assert.False(expired.IsConnected);
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => expired.ConnectAsync(new VoiceSettings { WebsocketUrl = "ws://voice.example/" }, "token"));
+    }
+
+    [Fact]
+    public void TunnelTakesTheSignedGatewayOrALoopbackLabOnly()
+    {
+        var tickets = new SessionTicketClient(new LauncherIdentitySession(new HttpClient(), "https://identity.example/", "2.0.0", new MemoryCredentialStore()));
+        _ = new LocalGameTransport(tickets, new Uri("wss://game-gateway.example/"));
+        _ = new LocalGameTransport(tickets, new Uri("ws://127.0.0.1:5080/"), loopbackLab: true);
+        foreach (var (gateway, lab) in new[] { ("ws://127.0.0.1:5080/", false), ("wss://other.example/", false), ("wss://game-gateway.example/path", false), ("ws://localhost:5080/", true) })
+            Assert.Throws<ArgumentException>(() => new LocalGameTransport(tickets, new Uri(gateway), lab));
     }
 
     [Fact]
