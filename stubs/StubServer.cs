@@ -33,6 +33,7 @@ public sealed class StubServer
     public string ReleaseId { get; private set; } = "";
     public VoiceSettings Voice { get; private set; } = new();
     private byte[] manifestJson = [];
+    private string manifestSignature = "";
     private byte[] channelJson = [];
 
     public static WebApplication Build(string[] args)
@@ -134,7 +135,7 @@ public sealed class StubServer
             return Results.Text($"Signed in {pending.DeviceName}. You can return to the launcher.");
         });
         app.MapGet("/releases/{id}/manifest.json", (string id) => id == ReleaseId ? Results.Bytes(manifestJson, "application/json") : Results.NotFound());
-        app.MapGet("/releases/{id}/manifest.sig", (string id) => id == ReleaseId ? Results.Text(Convert.ToBase64String(Sign(manifestJson))) : Results.NotFound());
+        app.MapGet("/releases/{id}/manifest.sig", (string id) => id == ReleaseId ? Results.Text(manifestSignature) : Results.NotFound());
         app.MapGet("/channel/stable.json", () => Results.Bytes(channelJson, "application/json"));
         app.MapGet("/", () => Results.Text($"EvveTec portal stand-in, release {ReleaseId}"));
         app.MapGet("/news/feed.json", () => Results.File(Path.Combine(AppContext.BaseDirectory, "news.json"), "application/json"));
@@ -173,6 +174,7 @@ public sealed class StubServer
             Game = new GameSettings { Host = "127.0.0.1", LoginPort = 2106, TransportGateway = "wss://game-gateway.example/" },
             Voice = Voice, FileCount = files.Length, TotalBytes = files.Sum(x => x.Size), Files = files,
         });
+        manifestSignature = Convert.ToBase64String(Sign(manifestJson));
         var pointer = JsonSerializer.SerializeToUtf8Bytes(new { channel = "stable", releaseId = ReleaseId, promotion });
         channelJson = JsonSerializer.SerializeToUtf8Bytes(new { schemaVersion = 1, payload = Convert.ToBase64String(pointer), signature = Convert.ToBase64String(Sign(pointer)) });
     }
