@@ -33,11 +33,12 @@ public class InfrastructureTests
     {
         using var data = new TempFolder();
         var logger = new RedactingLogger(new LauncherPaths(data.Path, data.Path));
-        await logger.WriteAsync("ERROR", "refresh failed: token=abc123, Authorization: Bearer-xyz password = hunter2\nnext line");
+        await logger.WriteAsync("ERROR", "refresh failed: token=abc123, Authorization: Bearer xyz password = hunter2\nnext line");
 
         var log = File.ReadAllText(logger.CurrentLogFile);
         Assert.Contains("[ERROR] refresh failed: token=[REDACTED], Authorization=[REDACTED] password=[REDACTED] next line", log);
         Assert.DoesNotContain("abc123", log);
         Assert.DoesNotContain("hunter2", log);
+        Assert.DoesNotContain("xyz", log);
     }
 }

@@ -9,7 +9,7 @@ public sealed partial class RedactingLogger
 {
     private readonly LauncherPaths _paths;
     private readonly SemaphoreSlim gate = new(1, 1);
-    [GeneratedRegex("(?i)(token|authorization|api[_-]?key|password)\\s*[:=]\\s*[^\\s,;]+", RegexOptions.CultureInvariant)]
+    [GeneratedRegex("(?i)(token|authorization|api[_-]?key|password)\\s*[:=]\\s*(?:(?:bearer|basic)\\s+)?[^\\s,;]+", RegexOptions.CultureInvariant)]
     private static partial Regex SecretPattern();
     public RedactingLogger(LauncherPaths paths) => _paths = paths;
     public string CurrentLogFile => Path.Combine(_paths.LogRoot, $"launcher-{DateTime.UtcNow:yyyyMMdd}.log");
