@@ -75,6 +75,12 @@ public class CoreTests
         Assert.Equal("IP=127.0.0.1", File.ReadAllText(root.Combine("system", "arguments.txt")).Trim());
         using (var process = ProcessSafety.LaunchGame(root.Path, game with { Arguments = "-windowed" })) process.WaitForExit();
         Assert.Equal("-windowed", File.ReadAllText(root.Combine("system", "arguments.txt")).Trim());
+
+        // The game may run as L2.bin, whose process name keeps its extension.
+        File.Copy("/bin/sleep", root.Combine("system", "L2.bin"));
+        using var running = ProcessSafety.LaunchGame(root.Path, game with { Executable = "system/L2.bin", Arguments = "30" });
+        try { Assert.True(ProcessSafety.IsGameRunning()); }
+        finally { running.Kill(); }
     }
 
     [Fact]

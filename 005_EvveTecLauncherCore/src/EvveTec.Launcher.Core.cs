@@ -112,9 +112,8 @@ public static class ProcessSafety
 
     public static bool IsGameRunning()
     {
-        // Process names carry no extension, so "L2.bin" is looked up as "L2" and both entries
-        // match the same name.
-        return GameNames.Any(name => Process.GetProcessesByName(Path.GetFileNameWithoutExtension(name)).Length > 0);
+        // Only ".exe" is left out of a process name, so L2.exe runs as "L2" and L2.bin as "L2.bin".
+        return GameNames.Any(name => Process.GetProcessesByName(name).Length > 0);
     }
 
     public static Process LaunchGame(string clientRoot, GameSettings game)
