@@ -34,6 +34,9 @@ public class NetworkJobTests
         var restored = new LauncherIdentitySession(host.Http, host.Profile.IdentityApiUrl, host.Profile.LauncherVersion, store);
         Assert.True(await restored.RestoreAsync());
         Assert.Equal(user.UserId, restored.User!.UserId);
+        // A bare 404 is an API error by its status; the revoke endpoint's 204 No Content is no result.
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await Assert.ThrowsAsync<IdentityApiException>(() => restored.GetIdentityAsync<object>("no-such-endpoint"))).StatusCode);
+        Assert.Null(await restored.PostAsync<object>("../launcher/token/revoke", new RevokeLauncherTokenRequest("unknown", restored.DeviceId)));
 
         var revoked = store.ReadLauncherCredential()!;
         await restored.SignOutAsync();

@@ -147,7 +147,7 @@ public sealed class DeviceAuthorizationClient
     /// <summary>
     /// A body that is not JSON yields null so the caller falls back to the status code.
     /// </summary>
-    private static async Task<IdentityApiProblem?> TryReadProblemAsync(HttpResponseMessage response, CancellationToken token)
+    internal static async Task<IdentityApiProblem?> TryReadProblemAsync(HttpResponseMessage response, CancellationToken token)
     {
         try { return await response.Content.ReadFromJsonAsync<IdentityApiProblem>(JsonOptions, token).ConfigureAwait(false); }
         catch (JsonException) { return null; }

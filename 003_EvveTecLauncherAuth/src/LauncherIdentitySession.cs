@@ -160,24 +160,25 @@ public sealed class LauncherIdentitySession
         => SendAsync<T?>(streamingBase, HttpMethod.Delete, relative, body, token);
 
     /// <summary>
-    /// Always refreshes if needed before building the request, so tokens is non-null by the time
-    /// the header is set.
+    /// Always refreshes if needed before building the request; a sign-out in between gives the
+    /// not-signed-in error.
     /// </summary>
     private async Task<T> SendAsync<T>(Uri serviceBase, HttpMethod method, string relative, object? body, CancellationToken token)
     {
         await EnsureAccessTokenAsync(token).ConfigureAwait(false);
         using var request = new HttpRequestMessage(method, new Uri(serviceBase, relative));
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokens!.AccessToken);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokens?.AccessToken ?? throw new InvalidOperationException("Sign in to EvveTec first."));
         if (body is not null)
             request.Content = JsonContent.Create(body, options: JsonOptions);
         using var response = await http.SendAsync(request, token).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
         {
-            var problem = await response.Content.ReadFromJsonAsync<IdentityApiProblem>(JsonOptions, token).ConfigureAwait(false);
+            var problem = await DeviceAuthorizationClient.TryReadProblemAsync(response, token).ConfigureAwait(false);
             throw new IdentityApiException(problem?.Code ?? "api_error", problem?.Error ?? $"API returned HTTP {(int)response.StatusCode}.", response.StatusCode);
         }
-        return await response.Content.ReadFromJsonAsync<T>(JsonOptions, token).ConfigureAwait(false)
-            ?? throw new InvalidDataException("API returned an empty response.");
+        // 204 No Content and a JSON null body are both no result, which the public wrappers give as null.
+        if (response.StatusCode == System.Net.HttpStatusCode.NoContent) return default!;
+        return (await response.Content.ReadFromJsonAsync<T>(JsonOptions, token).ConfigureAwait(false))!;
     }
 
     public async Task<string> GetAccessTokenAsync(CancellationToken token = default)
