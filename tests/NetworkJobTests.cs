@@ -126,6 +126,11 @@ public class NetworkJobTests
         await using var voice = new VoiceGatewaySession();
         await voice.ConnectAsync(manifest.Voice, await session.GetAccessTokenAsync());
         await Eventually(() => voice.IsConnected);
+        // A second press while the first one's stt_start is in flight is ignored, not a second capture.
+        var talking = voice.StartPushToTalkAsync(0);
+        Assert.True(voice.StartPushToTalkAsync(0).IsCompletedSuccessfully);
+        await Assert.ThrowsAsync<DllNotFoundException>(() => talking); // the microphone is a Windows device
+        voice.StopPushToTalk();
 
         await using var expired = new VoiceGatewaySession();
         var statuses = new List<string>();

@@ -109,8 +109,12 @@ public sealed class VoiceGatewaySession : IAsyncDisposable
         {
             return;
         }
+        // Set before stt_start is awaited, so a repeated press meanwhile is ignored and a release
+        // meanwhile is seen below.
+        recording = true;
         var captureGeneration = Volatile.Read(ref sessionGeneration);
         turnId = "stt-" + Guid.NewGuid().ToString("N");
+        var capturedTurn = turnId;
         captureBytes = 0;
         captureChunks = 0;
         captureClock = Stopwatch.StartNew();
@@ -122,13 +126,12 @@ public sealed class VoiceGatewaySession : IAsyncDisposable
         {
             type = "stt_start", sourceId = "party", turnId, audioClockStartMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
         }, captureGeneration);
-        // The session may have dropped while stt_start was in flight; no capture device is opened
-        // then.
-        if (captureGeneration != Volatile.Read(ref sessionGeneration) || !IsConnected)
+        // The session may have dropped, or the key been released (and pressed again for a new
+        // turn), while stt_start was in flight; no capture device is opened then.
+        if (captureGeneration != Volatile.Read(ref sessionGeneration) || !IsConnected || !recording || turnId != capturedTurn)
         {
             return;
         }
-        var capturedTurn = turnId;
         var currentCapture = new WaveInEvent
         {
             DeviceNumber = Math.Clamp(deviceNumber, 0, Math.Max(0, WaveInEvent.DeviceCount - 1)),
@@ -141,7 +144,6 @@ public sealed class VoiceGatewaySession : IAsyncDisposable
         // RecordingStopped fires once per capture and sends stt_end for the turn captured here.
         currentCapture.RecordingStopped += async (_, _) => await FinishCaptureAsync(captureGeneration, capturedTurn, currentCapture);
         currentCapture.StartRecording();
-        recording = true;
         OnStatus("LISTENING — RELEASE SHIFT TO SEND");
     }
 
