@@ -14,19 +14,19 @@ public static class ManifestValidator
     {
         if (manifest.SchemaVersion is not (1 or 2))
         {
-            throw new System.IO.InvalidDataException("Unsupported manifest schema.");
+            throw new InvalidDataException("Unsupported manifest schema.");
         }
 
         // A release id with a slash, backslash or colon is rejected because it can end up in file
         // paths.
         if (string.IsNullOrWhiteSpace(manifest.ReleaseId) || manifest.ReleaseId.IndexOfAny(['/', '\\', ':']) >= 0)
         {
-            throw new System.IO.InvalidDataException("Unsafe release id.");
+            throw new InvalidDataException("Unsafe release id.");
         }
 
         if (string.IsNullOrWhiteSpace(manifest.Game.Host) || string.IsNullOrWhiteSpace(manifest.Game.Executable))
         {
-            throw new System.IO.InvalidDataException("Manifest game profile is incomplete.");
+            throw new InvalidDataException("Manifest game profile is incomplete.");
         }
 
         // Called for its exception only: an executable path that fails normalization rejects the
@@ -34,12 +34,12 @@ public static class ManifestValidator
         _ = SafePath.NormalizeRelative(manifest.Game.Executable);
         if (manifest.Game.LoginPort is <= 0 or > 65535)
         {
-            throw new System.IO.InvalidDataException("Invalid login port.");
+            throw new InvalidDataException("Invalid login port.");
         }
 
         if (!string.IsNullOrWhiteSpace(manifest.Game.TransportGateway))
         {
-            var gateway = new System.Uri(manifest.Game.TransportGateway, System.UriKind.Absolute);
+            var gateway = new Uri(manifest.Game.TransportGateway, UriKind.Absolute);
             // A signed transport gateway is accepted only as the exact fixed WSS origin at path
             // root, and then the game must target the local loopback login port 2106, with
             // arguments empty or exactly IP=127.0.0.1.
@@ -47,30 +47,30 @@ public static class ManifestValidator
                 || gateway.UserInfo.Length != 0 || gateway.Query.Length != 0 || gateway.Fragment.Length != 0 || gateway.AbsolutePath != "/"
                 || manifest.Game.Host != "127.0.0.1" || manifest.Game.LoginPort != 2106
                 || (!string.IsNullOrWhiteSpace(manifest.Game.Arguments)
-                    && !manifest.Game.Arguments.Equals("IP=127.0.0.1", System.StringComparison.OrdinalIgnoreCase)))
+                    && !manifest.Game.Arguments.Equals("IP=127.0.0.1", StringComparison.OrdinalIgnoreCase)))
             {
-                throw new System.IO.InvalidDataException("Invalid signed game transport configuration.");
+                throw new InvalidDataException("Invalid signed game transport configuration.");
             }
         }
 
         if (!string.IsNullOrWhiteSpace(manifest.Voice.WebsocketUrl))
         {
-            EndpointPolicy.EnsureSecureWebSocketOrLoopback(new System.Uri(manifest.Voice.WebsocketUrl, System.UriKind.Absolute));
+            EndpointPolicy.EnsureSecureWebSocketOrLoopback(new Uri(manifest.Voice.WebsocketUrl, UriKind.Absolute));
         }
 
         if (!string.IsNullOrWhiteSpace(manifest.Voice.HealthUrl))
         {
-            EndpointPolicy.EnsureSecureOrLoopback(new System.Uri(manifest.Voice.HealthUrl, System.UriKind.Absolute));
+            EndpointPolicy.EnsureSecureOrLoopback(new Uri(manifest.Voice.HealthUrl, UriKind.Absolute));
         }
 
         // The declared count must equal the list length, so entries cannot be silently dropped or
         // added.
         if (manifest.FileCount != manifest.Files.Count)
         {
-            throw new System.IO.InvalidDataException("fileCount mismatch.");
+            throw new InvalidDataException("fileCount mismatch.");
         }
 
-        var paths = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         long total = 0;
         foreach (var file in manifest.Files)
         {
@@ -79,16 +79,16 @@ public static class ManifestValidator
             // duplicates.
             if (!paths.Add(file.Path))
             {
-                throw new System.IO.InvalidDataException($"Duplicate manifest path: {file.Path}");
+                throw new InvalidDataException($"Duplicate manifest path: {file.Path}");
             }
 
             // Sha256 must be exactly 64 hex characters, in either case.
-            if (file.Size < 0 || file.Sha256.Length != 64 || !file.Sha256.All(System.Uri.IsHexDigit))
+            if (file.Size < 0 || file.Sha256.Length != 64 || !file.Sha256.All(Uri.IsHexDigit))
             {
-                throw new System.IO.InvalidDataException($"Invalid manifest file: {file.Path}");
+                throw new InvalidDataException($"Invalid manifest file: {file.Path}");
             }
 
-            EndpointPolicy.EnsureSecureOrLoopback(new System.Uri(file.Url, System.UriKind.Absolute));
+            EndpointPolicy.EnsureSecureOrLoopback(new Uri(file.Url, UriKind.Absolute));
             // checked makes an overflowing sum of sizes throw rather than wrap around and match
             // totalBytes by accident.
             total = checked(total + file.Size);
@@ -96,7 +96,7 @@ public static class ManifestValidator
 
         if (total != manifest.TotalBytes)
         {
-            throw new System.IO.InvalidDataException("totalBytes mismatch.");
+            throw new InvalidDataException("totalBytes mismatch.");
         }
 
         // Delete entries must pass the same path rules as files before anything is removed.
